@@ -300,9 +300,9 @@ namespace DaldaVik
                         {
                             // accepted a new incoming connection
                             Logger.Log("I am connected to " + IPAddress.Parse(((IPEndPoint)connSocket.RemoteEndPoint).Address.ToString())
-                                        + "on port number " + ((IPEndPoint)connSocket.RemoteEndPoint).Port);
+                                        + " on port number " + ((IPEndPoint)connSocket.RemoteEndPoint).Port);
                             Logger.Log("My local IpAddress is :" + IPAddress.Parse(((IPEndPoint)connSocket.LocalEndPoint).Address.ToString())
-                                        + "I am connected on port number " + ((IPEndPoint)connSocket.LocalEndPoint).Port);
+                                        + " I am connected on port number " + ((IPEndPoint)connSocket.LocalEndPoint).Port);
                             Logger.Log("New connection has been accepted");
                         }
                         // wrap it with the session class
