@@ -85,8 +85,9 @@ namespace DaldaVik
         {
             // no thread
             m_Thread = null;
-            // close the waitable flag for the thread
+            // close the waitable flag for the thread, and make a new one for the next Start
             m_ExitFlag.Close();
+            m_ExitFlag = new ManualResetEvent(false);
         }
 
         #endregion
@@ -224,8 +225,8 @@ namespace DaldaVik
         {
             // the listener app is listening if
             // - the thread exists
-            // - the thread is not ready to terminate
-            bool isActive = ((m_Thread != null) && m_ExitFlag.WaitOne());
+            // - the thread is not ready to terminate (the flag is tested, not waited for)
+            bool isActive = ((m_Thread != null) && m_ExitFlag.WaitOne(0));
             return isActive;
         }
 

@@ -10,6 +10,7 @@ namespace DaldaVik.Tests
     using System.Linq;
     using System.Text;
     using System.Threading;
+    using System.Threading.Tasks;
     using Renci.SshNet;
     using Renci.SshNet.Common;
     using Xunit;
@@ -170,6 +171,50 @@ namespace DaldaVik.Tests
             {
                 m_Listener.Stop();
                 WaitFor(() => !client.IsConnected);
+            }
+            // the accept thread ends within 1.3 seconds of Stop; the listener then starts again
+            Thread.Sleep(2000);
+            Assert.True(m_Listener.Start());
+            using (SshClient client = Connect())
+                Assert.True(client.IsConnected);
+        }
+
+        [Fact]
+        public void IsActiveAnswersAtOnceWhileStopIsRunning()
+        {
+            TextWriter console = Console.Out;
+            ActiveCheck check = new ActiveCheck(m_Listener);
+            Console.SetOut(check);
+            try
+            {
+                Utilities.VerboseLogging = true;
+                Assert.True(m_Listener.Start());
+                m_Listener.Stop();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.True(check.Answered);
+        }
+
+        /// <summary>
+        /// Asks the listener IsActive from another thread while Stop logs that it closes the sessions.
+        /// </summary>
+        private class ActiveCheck : StringWriter
+        {
+            private ServerListener m_Listener;
+            public bool Answered;
+
+            public ActiveCheck(ServerListener listener)
+            {
+                m_Listener = listener;
+            }
+
+            public override void WriteLine(string value)
+            {
+                if (value.EndsWith("Closing all active sessions"))
+                    Answered = Task.Run(() => m_Listener.IsActive()).Wait(2000);
             }
         }
 
