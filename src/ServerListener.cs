@@ -300,9 +300,9 @@ namespace DaldaVik
                         if (Utilities.VerboseLogging)
                         {
                             // accepted a new incoming connection
-                            Logger.Log("I am connected to " + IPAddress.Parse(((IPEndPoint)connSocket.RemoteEndPoint).Address.ToString())
+                            Logger.Log("I am connected to " + ((IPEndPoint)connSocket.RemoteEndPoint).Address
                                         + " on port number " + ((IPEndPoint)connSocket.RemoteEndPoint).Port);
-                            Logger.Log("My local IpAddress is :" + IPAddress.Parse(((IPEndPoint)connSocket.LocalEndPoint).Address.ToString())
+                            Logger.Log("My local IpAddress is :" + ((IPEndPoint)connSocket.LocalEndPoint).Address
                                         + " I am connected on port number " + ((IPEndPoint)connSocket.LocalEndPoint).Port);
                             Logger.Log("New connection has been accepted");
                         }
