@@ -226,8 +226,7 @@ namespace DaldaVik
             // the listener app is listening if
             // - the thread exists
             // - the thread is not ready to terminate (the flag is tested, not waited for)
-            bool isActive = ((m_Thread != null) && m_ExitFlag.WaitOne(0));
-            return isActive;
+            return (m_Thread != null) && m_ExitFlag.WaitOne(0);
         }
 
         /// <summary>
