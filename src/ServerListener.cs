@@ -130,7 +130,7 @@ namespace DaldaVik
                     if (Utilities.VerboseLogging)
                         Logger.Log("Listening socket opened. Starting the read thread.");
                     // create a new thread for the listener
-                    m_Thread = new Thread(new ThreadStart(Listen));
+                    m_Thread = new Thread(Listen);
                     m_Thread.Name = "SimpleSSHServerSvc_ListenerThread";
 
                     // allow the new thread to run
