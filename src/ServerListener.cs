@@ -175,7 +175,7 @@ namespace DaldaVik
         /// </summary>
         public void Stop()
         {
-            // three steps are step performs here, and they are performed under all conditions
+            // three steps are performed here, and they are performed under all conditions
             // - stop the listening thread
             // - close the listening socket
             // - close all sessions
